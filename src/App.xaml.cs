@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Battery_Insider
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -130,7 +130,7 @@ namespace Battery_Insider
             for (int resIter = 0; resIter < response.Length; ++resIter)
             {
                 statusRead = bmsInterface.ReadByte(ref response[resIter]);
-                if (statusRead == CommunicationInterface.E_operationStatus.PortClosed || statusRead == CommunicationInterface.E_operationStatus.TimeoutError || statusRead == CommunicationInterface.E_operationStatus.TimeoutsCountReached || statusRead == CommunicationInterface.E_operationStatus.TimeoutError2)
+                if (statusRead == CommunicationInterface.E_operationStatus.PortClosed || statusRead == CommunicationInterface.E_operationStatus.Timeout || statusRead == CommunicationInterface.E_operationStatus.TimeoutsCountReached || statusRead == CommunicationInterface.E_operationStatus.IOException)
                 {
                     return false;
                 }

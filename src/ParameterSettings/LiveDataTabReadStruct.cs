@@ -60,7 +60,7 @@ namespace Battery_Insider
             maxCellVoltage = rxBuffer[i];
             i++;
             //Fill module voltage
-            moduleVoltage = rxBuffer[i];
+            moduleVoltage = rxBuffer[i] | ((uint)rxBuffer[i + 1] << 16);
             i += 2;
             //Fill module state and IO state
             moduleState = (byte)(rxBuffer[i] & 0xFF);

@@ -1,4 +1,3 @@
-using Microsoft.Wpf.Samples.BaseLibrary;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -467,7 +466,7 @@ namespace Battery_Insider
                                         stateCommunication = "GET_RESPONSE";
                                         stateCommunicationPrev1 = "SEND_DATA";
                                         stateCommunicationPrev2 = "SEND_HEADER";
-                                        responseType = (byte)(CommandType.HEADER);
+                                        responseType = (byte)(ZalvatiaProtocol.FirmwareCmdId.FW_CMD_ID_HEADER);
                                         responseNo = 0;
                                         Thread.Sleep(MAX_DATA_LOST_PACKETS);
                                         repeatCounter = 0;
@@ -547,7 +546,7 @@ namespace Battery_Insider
                                         if (packetCounter < dataToSend.Length - 1)
                                         {
                                             stateCommunicationPrev1 = "SEND_DATA";
-                                            responseType = (byte)(CommandType.PACK_TYPE_1);
+                                            responseType = (byte)(ZalvatiaProtocol.FirmwareCmdId.FW_CMD_ID_DATA1);
                                             responseNo = (UInt16)(packetCounter);
                                         }
                                         else
@@ -556,12 +555,12 @@ namespace Battery_Insider
 
                                             if (lastPackLength == MAX_CHUNK_SIZE)
                                             {
-                                                responseType = (byte)(CommandType.PACK_TYPE_1);
+                                                responseType = (byte)(ZalvatiaProtocol.FirmwareCmdId.FW_CMD_ID_DATA1);
                                                 responseNo = (UInt16)(packetCounter);
                                             }
                                             else
                                             {
-                                                responseType = (byte)(CommandType.PACK_TYPE_2);
+                                                responseType = (byte)(ZalvatiaProtocol.FirmwareCmdId.FW_CMD_ID_DATA2);
                                                 responseNo = (UInt16)(lastPackLength);
                                             }
                                         }
@@ -614,7 +613,7 @@ namespace Battery_Insider
                                         stateCommunication = "GET_RESPONSE";
                                         stateCommunicationPrev1 = "SEND_RESTART";
                                         stateCommunicationPrev2 = "SEND_FOOTER";
-                                        responseType = (byte)(CommandType.FOOTER);
+                                        responseType = (byte)(ZalvatiaProtocol.FirmwareCmdId.FW_CMD_ID_FOOTER);
                                         responseNo = 0;
                                         Thread.Sleep(MAX_DATA_LOST_PACKETS);
                                         repeatCounter = 0;

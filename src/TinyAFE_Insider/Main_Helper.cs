@@ -2,6 +2,11 @@ using System;
 
 namespace Battery_Insider
 {
+    public enum Status : byte
+    {
+        OK = 0,
+    }
+
     public enum ResetType : byte
     {
         RESTART_BMS = 0x0,

@@ -234,6 +234,93 @@ namespace Battery_Insider
 
         public Dictionary<String, int> SettingsComboboxes { get; set; }
 
+        public MainWindow()
+        {
+            ObservableDisableableDictionary temperatureSensorTypeItems = new ObservableDisableableDictionary
+            {
+                { "-", new ZalvatiaComboBoxItem(0xFFFF, false) },
+                { "NTC 10k", new ZalvatiaComboBoxItem(0, true) },
+                { "NTC 100k", new ZalvatiaComboBoxItem(1, true) }
+            };
+
+            ObservableDisableableDictionary temperatureSensorModeItems = new ObservableDisableableDictionary
+            {
+                { "-", new ZalvatiaComboBoxItem(0xFFFF, false) },
+                { "Disabled", new ZalvatiaComboBoxItem(0, true) },
+                { "Enabled", new ZalvatiaComboBoxItem(1, true) }
+            };
+
+            ObservableDisableableDictionary continuousBalancingItems = new ObservableDisableableDictionary
+            {
+                { "-", new ZalvatiaComboBoxItem(0xFFFF, false) },
+                { "Disabled", new ZalvatiaComboBoxItem(0, true) },
+                { "Enabled", new ZalvatiaComboBoxItem(1, true) }
+            };
+
+            //register = index in the settings block (order of SettingsTab.FillData)
+            settingsFields = new QuattroDictionary();
+            settingsFields.Add("txtNumSeriesCells", 0, 1, 1, "Number of Series Cells");
+            settingsFields.Add("txtOverVoltDetThld", 1, 1, 100, "Over-Voltage Detection Threshold [V]", 2);
+            settingsFields.Add("txtOverVoltRecThld", 2, 1, 100, "Over-Voltage Recovery Threshold [V]", 2);
+            settingsFields.Add("txtUnderVoltDetThld", 3, 1, 100, "Under-Voltage Detection Threshold [V]", 2);
+            settingsFields.Add("txtUnderVoltRecThld", 4, 1, 100, "Under-Voltage Recovery Threshold [V]", 2);
+            settingsFields.Add("txtOverTempDetThld", 5, 1, 1, "Over-Temperature Detection Threshold [°C]");
+            settingsFields.Add("txtOverTempRecThld", 6, 1, 1, "Over-Temperature Recovery Threshold [°C]");
+            settingsFields.Add("txtChgUnderTempDetThld", 7, 1, 1, "Charge Under-Temperature Detection [°C]");
+            settingsFields.Add("txtChgUnderTempRecThld", 8, 1, 1, "Charge Under-Temperature Recovery [°C]");
+            settingsFields.Add("txtDsgUnderTempDetThld", 9, 1, 1, "Discharge Under-Temperature Detection [°C]");
+            settingsFields.Add("txtDsgUnderTempRecThld", 10, 1, 1, "Discharge Under-Temperature Recovery [°C]");
+            settingsFields.Add("txtProtectionsRecoveryTmo", 11, 1, 1, "Protections Recovery Timeout [s]");
+            settingsFields.Add("cbTemperatureSensorType", 12, 1, 1, "Temperature Sensor Type", cbItems: temperatureSensorTypeItems);
+            settingsFields.Add("cbTemperatureSensorMode", 13, 1, 1, "Temperature Sensor Mode", cbItems: temperatureSensorModeItems);
+            settingsFields.Add("txtAllowedDisbalance", 14, 1, 1, "Allowed Disbalance [mV]");
+            settingsFields.Add("txtEarlyBalancingThld", 15, 1, 100, "Early Balancing Threshold [V]", 2);
+            settingsFields.Add("cbContinuousBalancing", 16, 1, 1, "Continuous Balancing", cbItems: continuousBalancingItems);
+            settingsFields.Add("txtAiLogicHighThld", 17, 1, 1, "Analog Input Logic High Threshold [mV]");
+            settingsFields.Add("txtAiLogicLowThld", 18, 1, 1, "Analog Input Logic Low Threshold [mV]");
+            settingsFields.Add("txtSleepModeEntryTmo", 19, 1, 1, "Sleep Mode Entry Timeout [s]");
+
+            SettingsComboboxes = new Dictionary<String, int>
+            {
+                { "cbTemperatureSensorType", 12 },
+                { "cbTemperatureSensorMode", 13 },
+                { "cbContinuousBalancing", 16 }
+            };
+
+            rxBuffer = new ushort[REGS_TO_READ];
+            rxBuffer_local = new ushort[REGS_TO_READ];
+            txBuffer = new ushort[REGS_TO_READ];
+            minSettingsValues = new short[SettRegistersCnt];
+            maxSettingsValues = new short[SettRegistersCnt];
+
+            liveDataWindow = new LiveDataTab();
+            settingsWindow = new SettingsTab();
+            idTab = new IDTab();
+            openFirmwareDialog = new Microsoft.Win32.OpenFileDialog();
+
+            InitializeComponent();
+
+            activeModuleId = 1;
+            bmsInterface = new CommunicationInterface(tBoxTx, tBoxRx, ref lblComStatus, ref lblOnlineStatus, ref lblOnlineStatus2, ref cbComPort, ref activeModuleId);
+            modbusDriver = new Modbus(ref bmsInterface);
+            zalvatiaDriver = new ZalvatiaProtocol(ref bmsInterface);
+            ener = new EnerBus(ref bmsInterface);
+
+            bmsInterface.ManualSearchForInterface(cbComPort);
+
+            dTimerDateTime = new DispatcherTimer();
+            InitClockTimer(dTimerDateTime);
+            blinkTimer = new DispatcherTimer();
+            InitBlinkTimer(blinkTimer);
+            dGUITimer = new System.Windows.Forms.Timer();
+            InitGUITimer(dGUITimer);
+
+            ask = true;// first firmware update click starts the bootloader task
+
+            isTaskRunning = true;
+            modbusTask = Task.Factory.StartNew(() => cn());
+        }
+
         private byte[][] GetFileInChunks(String fileName, int maxChunkSize, int maxChunkCount, ref int realCount, ref int lastChunkSize)
         {
             int Chunk = 0;
@@ -1461,11 +1548,11 @@ namespace Battery_Insider
                             FillSmartModbusTransmitBuf13(1, ref txBuffer, activeSettingsFields, ref regsToBeSent);
                             if (regsToBeSent != 0)
                             {
-                                if (clickedButton.Name == btnUploadSett0.Name)
+                                if (clickedButton.Name == btnUploadSett0.Name || clickedButton.Name == btnUploadSett2.Name)
                                 {
                                     modbusDriver.SendFc11_13(activeModuleId, 15, (byte)regsToBeSent, txBuffer, ref writeStatus);
                                 }
-                                else if(clickedButton.Name == btnUploadSett1.Name)
+                                else if(clickedButton.Name == btnUploadSett1.Name || clickedButton.Name == btnUploadSett3.Name)
                                 {
                                     modbusDriver.SendFc11_13_Broadcast(15, (byte)regsToBeSent, txBuffer, ref writeStatus);
                                 }

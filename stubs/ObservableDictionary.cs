@@ -3,23 +3,18 @@
 // enumeration as KeyValuePairs in the order added, and use as a ComboBox ItemsSource.
 using System.Collections;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 
 namespace DrWPF.Windows.Data
 {
-    public class ObservableDictionary<TKey, TValue> : IEnumerable<KeyValuePair<TKey, TValue>>, INotifyCollectionChanged
+    public class ObservableDictionary<TKey, TValue> : IEnumerable<KeyValuePair<TKey, TValue>>
     {
         private readonly Dictionary<TKey, TValue> values = new Dictionary<TKey, TValue>();
         private readonly List<KeyValuePair<TKey, TValue>> entries = new List<KeyValuePair<TKey, TValue>>();
 
-        public event NotifyCollectionChangedEventHandler CollectionChanged;
-
         public void Add(TKey key, TValue value)
         {
             values.Add(key, value);
-            var entry = new KeyValuePair<TKey, TValue>(key, value);
-            entries.Add(entry);
-            CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, entry, entries.Count - 1));
+            entries.Add(new KeyValuePair<TKey, TValue>(key, value));
         }
 
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()

@@ -3086,7 +3086,7 @@ namespace Battery_Insider
             liveDataWindow.FillData(rxBuffer, false);
             ControlSettingsOnCommunicationChanges(false);
             settingsWindow.SetMinMaxInvalid();
-            foreach (KeyValuePair<string, RegisterQuattro> key in settingsFields)
+            foreach (KeyValuePair<string, RegisterQuattro> key in settingsFields.ToList())
             {
                 RegisterQuattro item;
                 item = settingsFields[key.Key];
@@ -3513,7 +3513,7 @@ namespace Battery_Insider
 
             settingsWindow.SetMinMaxInvalid();
 
-            foreach (KeyValuePair<string, RegisterQuattro> key in settingsFields)
+            foreach (KeyValuePair<string, RegisterQuattro> key in settingsFields.ToList())
             {
                 RegisterQuattro item;
                 item = settingsFields[key.Key];

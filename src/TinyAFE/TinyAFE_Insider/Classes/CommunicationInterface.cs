@@ -214,9 +214,10 @@ namespace Battery_Insider
                 if (ex is InvalidOperationException)
                 {
                     this.Close(true);
-                    portCloseReason = E_portCloseReason.TimeoutCountsReached;
+                    portCloseReason = E_portCloseReason.IOException;
                     return E_operationStatus.IOException;
                 }
+                return E_operationStatus.OtherReadException;
             }
             return E_operationStatus.Success;
         }
@@ -882,7 +883,7 @@ namespace Battery_Insider
                 var crcOk = ZalvatiaProtocol.CheckResponseCRC(response);
                 if (crcOk)
                 {
-                    for (int i = 0; i < 12; i++)
+                    for (int i = 0; (i < 12) && (i + 7 < response.Length); i++)
                     {
                         serialNumber[i] = response[i+5];
                     }
@@ -1002,7 +1003,7 @@ namespace Battery_Insider
                     string[] splitDeviceID = deviceID.Split('&');
              
                     // The Bluetooth address is at index 4 after splitting with '&'.
-                    if (splitDeviceID.Length > 4)
+                    if (splitDeviceID.Length > 4 && deviceID.Contains("BTHENUM"))
                     {
                         var btAddressGrp = splitDeviceID[4].Split('_');
                         var btAddress = btAddressGrp[0];

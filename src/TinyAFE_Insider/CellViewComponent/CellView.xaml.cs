@@ -167,13 +167,14 @@ namespace CellViewComponent
                     {
                        
                         // Protections against too small bar. To small bar gets distorted and starts jumping from one side to the other. 
-                        balancedVoltage = voltage - balanceToVoltage;
+                        float cellBalanceToVoltage = balanceToVoltage;
+                        balancedVoltage = voltage - cellBalanceToVoltage;
                         if (balancedVoltage < voltage2pixelDif)
                         {
                             balancedVoltage = (float)voltage2pixelDif;        // Value that represents 1 pixel
-                            balanceToVoltage = (float)(voltage - balancedVoltage);
+                            cellBalanceToVoltage = (float)(voltage - balancedVoltage);
                         }
-                        chartBatVoltage.Series["voltagesNoBal"].Points.AddXY(i + 1, balanceToVoltage);
+                        chartBatVoltage.Series["voltagesNoBal"].Points.AddXY(i + 1, cellBalanceToVoltage);
                         chartBatVoltage.Series["voltagesBal"].Points.AddXY(i + 1, balancedVoltage);
                         chartBatVoltage.Annotations[i].AnchorDataPoint = chartBatVoltage.Series["voltagesBal"].Points[i];
                         cellVoltageTexts[i].Text = voltage.ToString("N3");
@@ -256,6 +257,9 @@ namespace CellViewComponent
                 minPixelPosition = axisY.ValueToPixelPosition(axisY.Minimum);
                 maxPixelPosition = axisY.ValueToPixelPosition(axisY.Maximum);
 
+                if (maxPixelPosition > 10)              // Move maxPixelPosition by +10
+                    maxPixelPosition = maxPixelPosition - 10;
+
                 if (chart.Series["voltagesBal"].Points.Count > 0)
                 {
                     for (int i = 0; i < chart.Series["voltagesBal"].Points.Count; i++)
@@ -267,9 +271,6 @@ namespace CellViewComponent
                             voltagePixelPosition = axisY.ValueToPixelPosition(voltageValue);
 
                             yPos = voltagePixelPosition - 20;       // Move label 20px 
-
-                            if (maxPixelPosition > 10)              // Move maxPixelPosition by +10
-                                maxPixelPosition = maxPixelPosition - 10;
 
                             if (yPos < maxPixelPosition)    // If label is too high (not enough space for the label), move it manually
                             {

@@ -335,7 +335,7 @@ namespace Battery_Insider
 
             try
             {
-                using (BinaryReader b = new BinaryReader(File.Open(fileName, FileMode.Open)))
+                using (BinaryReader b = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read)))
                 {
                     b.BaseStream.Position = 0;
 
@@ -363,6 +363,10 @@ namespace Battery_Insider
                                 break;
                             }
                         }
+                        if (Chunk == maxChunkCount)
+                        {
+                            throw new InvalidDataException("Firmware file is too large");
+                        }
                     }
 
                     realCount = Chunk+1;
@@ -371,6 +375,7 @@ namespace Battery_Insider
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Warning...", MessageBoxButton.OK);
+                throw;
             }
 
             return ChoppedFile;
@@ -610,7 +615,7 @@ namespace Battery_Insider
                                     {
                                         if (lastPackLength == MAX_CHUNK_SIZE)
                                         {
-                                            dataSent = zalvatiaDriver.SendFirmwareDataType1(1, dataToSend[packetCounter], (UInt16)(packetCounter));//1 - broadcast
+                                            dataSent = zalvatiaDriver.SendFirmwareDataType1((byte)activeModuleId, dataToSend[packetCounter], (UInt16)(packetCounter));
                                         }
                                         else
                                         {
@@ -811,6 +816,8 @@ namespace Battery_Insider
                     }
                     catch
                     {
+                        stateCommunication = "COMPLETE";
+                        send_status = true;
                         Thread.Sleep(100);
                         Dispatcher.BeginInvoke((Action)(() =>
                         {
@@ -1482,7 +1489,7 @@ namespace Battery_Insider
         {
             if (box.SelectedItem != null)
             {
-                if (box.SelectedItem.ToString() == this.oldPeripheralsComboBoxValue)
+                if (((KeyValuePair<String, ZalvatiaComboBoxItem>)box.SelectedItem).Key == this.oldPeripheralsComboBoxValue)
                 {
                     this.settingsFetchFromBmsStoped = false;
                     return;
@@ -1586,6 +1593,11 @@ namespace Battery_Insider
                         
                         MessageBox.Show("Something wrong, please check connection!", "Warning...", MessageBoxButton.OK);
                         isTaskRunning = true;
+                        needInterface = false;
+                        lock (_interfaceLocker)
+                        {
+                            Monitor.Pulse(_interfaceLocker);
+                        }
                         if (modbusTask.IsCompleted)
                         {
                             modbusTask = Task.Factory.StartNew(() => ModbusCommunication());
@@ -2080,13 +2092,13 @@ namespace Battery_Insider
                             ProcessConfigLine(settingsFile.ReadLine());
                         }
                     }
+                    lblConfigurationStatus.Content = "Status: Configuration loaded from file";
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    MessageBox.Show(ex.Message, "Warning...", MessageBoxButton.OK);
                 }
                 SetSettingsToolTips();
-                lblConfigurationStatus.Content = "Status: Configuration loaded from file";
             }
             else
             {
@@ -2166,9 +2178,9 @@ namespace Battery_Insider
                     }
                     lblConfigurationStatus.Content = "Status: Configuration saved to file";
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    MessageBox.Show(ex.Message, "Warning...", MessageBoxButton.OK);
                 }
             }
             else
@@ -2723,7 +2735,7 @@ namespace Battery_Insider
             }
             else
             {
-                if (txBox.Background == (SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFromString("#D06709"))
+                if ((txBox.Background as SolidColorBrush)?.Color == ((SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFromString("#D06709")).Color)
                 {
                     RegisterQuattro item = settingsFields[txBox.Name];
                     item.registerComboBoxState = ComboBoxState_e.ValueSetByUser;
@@ -4133,7 +4145,7 @@ namespace Battery_Insider
                             }
                             else if (bmsInterface.ZalvatiaProbe(ref rxIdBuffer))
                             {
-                                this.Dispatcher.Invoke(new Action(() =>
+                                this.Dispatcher.BeginInvoke(new Action(() =>
                                 {
                                     lblHardwareVersion.Text = "-- --";
                                     lblFirmwareVersion.Text = "-- --";

@@ -75,7 +75,7 @@ namespace Battery_Insider
         private static EventWaitHandle interfaceCanBeUsed = new AutoResetEvent(false);
         private static bool needInterface = false;
 
-        private void cn()
+        private void RunCommunication()
         {
 
             ModbusCommunication();
@@ -96,14 +96,14 @@ namespace Battery_Insider
 
 
         String writeStatus;
-        bool ask = false;
+        bool firstFirmwareUpdate = false;
         Microsoft.Win32.OpenFileDialog openFirmwareDialog;
 
         public bool restartStopSettings = false;
         public bool configLoadFromFile = false;
 
         private QuattroDictionary settingsFields;
-        private TripleDictionary1 zeroSettingsFields;
+        private TripleDictionary zeroSettingsFields;
 
         private const UInt16 MAX_CELL_NUM = 16;
         private const UInt16 MIN_CELL_NUM = 4;
@@ -315,10 +315,10 @@ namespace Battery_Insider
             dGUITimer = new System.Windows.Forms.Timer();
             InitGUITimer(dGUITimer);
 
-            ask = true;// first firmware update click starts the bootloader task
+            firstFirmwareUpdate = true;// first firmware update click starts the bootloader task
 
             isTaskRunning = true;
-            modbusTask = Task.Factory.StartNew(() => cn());
+            modbusTask = Task.Factory.StartNew(() => RunCommunication());
         }
 
         private byte[][] GetFileInChunks(String fileName, int maxChunkSize, int maxChunkCount, ref int realCount, ref int lastChunkSize)
@@ -386,11 +386,11 @@ namespace Battery_Insider
         {
             int repeatCounter = 0;
             int resetCounter = 0;
-            int timeoutX = 5;
+            int maxStatusRequests = MAX_STATUS_REQUESTS;
 
             string stateCommunication = "UPDATE_REQ";
-            string stateCommunicationPrev1 = "UPDATE_REQ";
-            string stateCommunicationPrev2 = "UPDATE_REQ";
+            string stateCommunicationNext = "UPDATE_REQ";
+            string stateCommunicationRetry = "UPDATE_REQ";
             int packetCounter = 1;
             int secondaryCounter = 0;
             Boolean send_status = false;
@@ -411,7 +411,7 @@ namespace Battery_Insider
                 SetFirmwareMode(this, (byte)UpdateMode.ON);
             }));
 
-            Thread.Sleep(MAX_DATA_LOST_PACKETS);
+            Thread.Sleep(10);
             needInterface = true;
 
             
@@ -442,18 +442,18 @@ namespace Battery_Insider
                                         }));
 
                                         stateCommunication = "GET_RESPONSE";
-                                        stateCommunicationPrev1 = "SEND_HEADER";
-                                        stateCommunicationPrev2 = "SEND_ERROR";
+                                        stateCommunicationNext = "SEND_HEADER";
+                                        stateCommunicationRetry = "SEND_ERROR";
                                         responseType = 0;
                                         responseNo = 0;
                                         Thread.Sleep(1000);
                                         repeatCounter = 0;
-                                        timeoutX = MAX_STATUS_REQUESTS_ERASE;
+                                        maxStatusRequests = MAX_STATUS_REQUESTS_ERASE;
                                         resetCounter = 3;
                                     }
                                     else
                                     {
-                                        Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                        Thread.Sleep(10);
                                         repeatCounter += 1;
                                     }
 
@@ -484,12 +484,12 @@ namespace Battery_Insider
                                         {
                                             if (activeModuleId != 0)
                                             {
-                                                stateCommunication = stateCommunicationPrev1;
+                                                stateCommunication = stateCommunicationNext;
                                                 repeatCounter = 0;
                                                 secondaryCounter = 0;
                                                 activeNetwId = 1;
                                                 resetCounter = 0;
-                                                if (stateCommunicationPrev1 == "SEND_DATA" && stateCommunicationPrev2 == "SEND_DATA")
+                                                if (stateCommunicationNext == "SEND_DATA" && stateCommunicationRetry == "SEND_DATA")
                                                 {
                                                     packetCounter++;
                                                 }
@@ -500,12 +500,12 @@ namespace Battery_Insider
 
                                                 if (activeNetwId > networkIds)
                                                 {
-                                                    stateCommunication = stateCommunicationPrev1;
+                                                    stateCommunication = stateCommunicationNext;
                                                     repeatCounter = 0;
                                                     secondaryCounter = 0;
                                                     activeNetwId = 1;
                                                     resetCounter = 0;
-                                                    if (stateCommunicationPrev1 == "SEND_DATA" && stateCommunicationPrev2 == "SEND_DATA")
+                                                    if (stateCommunicationNext == "SEND_DATA" && stateCommunicationRetry == "SEND_DATA")
                                                     {
                                                         packetCounter++;
                                                     }
@@ -528,7 +528,7 @@ namespace Battery_Insider
                                         repeatCounter += 1;
                                     }
 
-                                    if (repeatCounter >= timeoutX)
+                                    if (repeatCounter >= maxStatusRequests)
                                     {
                                         resetCounter += 1;
 
@@ -540,7 +540,7 @@ namespace Battery_Insider
                                         }
                                         else
                                         {
-                                            stateCommunication = stateCommunicationPrev2;
+                                            stateCommunication = stateCommunicationRetry;
                                             repeatCounter = 0;
                                             secondaryCounter = 0;
                                             activeNetwId = 1;
@@ -556,18 +556,18 @@ namespace Battery_Insider
                                     {
 
                                         stateCommunication = "GET_RESPONSE";
-                                        stateCommunicationPrev1 = "SEND_DATA";
-                                        stateCommunicationPrev2 = "SEND_HEADER";
+                                        stateCommunicationNext = "SEND_DATA";
+                                        stateCommunicationRetry = "SEND_HEADER";
                                         responseType = (byte)(ZalvatiaProtocol.FirmwareCmdId.FW_CMD_ID_HEADER);
                                         responseNo = 0;
-                                        Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                        Thread.Sleep(10);
                                         repeatCounter = 0;
                                         secondaryCounter = 0;
-                                        timeoutX = MAX_STATUS_REQUESTS;
+                                        maxStatusRequests = MAX_STATUS_REQUESTS;
                                     }
                                     else
                                     {
-                                        Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                        Thread.Sleep(10);
                                         secondaryCounter += 1;
                                     }
 
@@ -633,17 +633,17 @@ namespace Battery_Insider
                                         }));
 
                                         stateCommunication = "GET_RESPONSE";
-                                        stateCommunicationPrev2 = "SEND_DATA";
+                                        stateCommunicationRetry = "SEND_DATA";
 
                                         if (packetCounter < dataToSend.Length - 1)
                                         {
-                                            stateCommunicationPrev1 = "SEND_DATA";
+                                            stateCommunicationNext = "SEND_DATA";
                                             responseType = (byte)(ZalvatiaProtocol.FirmwareCmdId.FW_CMD_ID_DATA1);
                                             responseNo = (UInt16)(packetCounter);
                                         }
                                         else
                                         {
-                                            stateCommunicationPrev1 = "SEND_FOOTER";
+                                            stateCommunicationNext = "SEND_FOOTER";
 
                                             if (lastPackLength == MAX_CHUNK_SIZE)
                                             {
@@ -659,7 +659,7 @@ namespace Battery_Insider
 
                                         repeatCounter = 0;
                                         secondaryCounter = 0;
-                                        timeoutX = 5;
+                                        maxStatusRequests = MAX_STATUS_REQUESTS;
 
                                         Application.Current.Dispatcher.BeginInvoke(
                                      System.Windows.Threading.DispatcherPriority.Send,
@@ -703,17 +703,17 @@ namespace Battery_Insider
                                     if (zalvatiaDriver.SendFirmwareFooter((byte)activeModuleId) == true)
                                     {
                                         stateCommunication = "GET_RESPONSE";
-                                        stateCommunicationPrev1 = "SEND_RESTART";
-                                        stateCommunicationPrev2 = "SEND_FOOTER";
+                                        stateCommunicationNext = "SEND_RESTART";
+                                        stateCommunicationRetry = "SEND_FOOTER";
                                         responseType = (byte)(ZalvatiaProtocol.FirmwareCmdId.FW_CMD_ID_FOOTER);
                                         responseNo = 0;
-                                        Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                        Thread.Sleep(10);
                                         repeatCounter = 0;
-                                        timeoutX = MAX_STATUS_REQUESTS;
+                                        maxStatusRequests = MAX_STATUS_REQUESTS;
                                     }
                                     else
                                     {
-                                        Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                        Thread.Sleep(10);
                                         repeatCounter += 1;
                                     }
 
@@ -734,13 +734,13 @@ namespace Battery_Insider
                                     {
                                         stateCommunication = "COMPLETE";
                                         send_status = true;
-                                        Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                        Thread.Sleep(10);
                                         repeatCounter = 0;
-                                        timeoutX = MAX_STATUS_REQUESTS;
+                                        maxStatusRequests = MAX_STATUS_REQUESTS;
                                     }
                                     else
                                     {
-                                        Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                        Thread.Sleep(10);
                                         repeatCounter += 1;
                                     }
 
@@ -760,13 +760,13 @@ namespace Battery_Insider
                                     if (zalvatiaDriver.SendFirmwareReset((byte)activeModuleId) == true)
                                     {
                                         stateCommunication = "COMPLETE";
-                                        Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                        Thread.Sleep(10);
                                         repeatCounter = 0;
-                                        timeoutX = MAX_STATUS_REQUESTS;
+                                        maxStatusRequests = MAX_STATUS_REQUESTS;
                                     }
                                     else
                                     {
-                                        Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                        Thread.Sleep(10);
                                         repeatCounter += 1;
                                     }
 
@@ -1623,7 +1623,7 @@ namespace Battery_Insider
                 settingsFetchFromBmsStoped = false;
             }
             settingsState = SettingsState_e.SettingsBufferEmpty;
-            Thread.Sleep(MAX_DATA_LOST_PACKETS);
+            Thread.Sleep(10);
 
         }
 
@@ -1909,9 +1909,9 @@ namespace Battery_Insider
                             bootloaderTask = Task.Factory.StartNew(() => BootloaderCom(activeId, networkIds, ChoppedFile, lastCount));
                         }
 
-                        if (ask)
+                        if (firstFirmwareUpdate)
                         {
-                            ask = false;
+                            firstFirmwareUpdate = false;
                             bootloaderTask = Task.Factory.StartNew(() => BootloaderCom(activeId, networkIds, ChoppedFile, lastCount));
                         }
                     }
@@ -3871,7 +3871,7 @@ namespace Battery_Insider
                                                     {
                                                         SetCellChartRanges(tempMin, tempMax);
                                                     }));
-                                                    Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                                    Thread.Sleep(10);
                                                     LiveDataTab.cellViewMinMaxKnown = true;
 
                                                 }

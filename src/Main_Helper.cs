@@ -35,7 +35,7 @@ namespace Battery_Insider
         ValueSetByFileLoad,     // ValueSetByFileLoad   - Value was set by file ("loaded" from file)
     };
 
-    public struct RegisterTriple1
+    public struct RegisterTriple
     {
         public int startRegister;
         public int bitStartPosition;

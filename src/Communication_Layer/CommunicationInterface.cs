@@ -934,7 +934,7 @@ namespace Battery_Insider
             return true;
         }
 
-        private bool GetResponse1(ref byte[] response)
+        private bool GetResponse(ref byte[] response)
         {
             var operationStatus = E_operationStatus.NotSet;
             try

@@ -402,7 +402,7 @@ namespace Battery_Insider
         }
         public E_operationStatus SendData(byte[] buffer, int count)
         {
-            ushort maxTimeoutsCount = 20;
+            ushort maxTimeoutsCount = CommonZALVATIAStuff.CommonConstants.LINK_LOST_SUBSEQUENT_TIMEOUT;
 
             if (this.linkStatus == E_linkStatus.Up)
             {
@@ -423,7 +423,7 @@ namespace Battery_Insider
                         if (this.linkStatus != E_linkStatus.SearchingForPeer)
                         {
                             subsequentTimeoutsCount++;
-                            if (subsequentTimeoutsCount > 60)
+                            if (subsequentTimeoutsCount > CommonZALVATIAStuff.CommonConstants.MAX_ALLOWED_SUBSEQUENT_TIMEOUT)
                             {
                                 this.Close(true);
                                 portCloseReason = E_portCloseReason.TimeoutCountsReached;
@@ -456,7 +456,7 @@ namespace Battery_Insider
         public E_operationStatus ReceiveData(ref byte[] buffer, int byteCnt)
         {
             E_operationStatus ret = E_operationStatus.Success;
-            ushort maxTimeoutsCount = 20;
+            ushort maxTimeoutsCount = CommonZALVATIAStuff.CommonConstants.LINK_LOST_SUBSEQUENT_TIMEOUT;
 
             if (this.linkStatus == E_linkStatus.Up)
             {
@@ -482,7 +482,7 @@ namespace Battery_Insider
                         if (this.linkStatus != E_linkStatus.SearchingForPeer)
                         {
                             subsequentTimeoutsCount++;
-                            if (subsequentTimeoutsCount > 60)
+                            if (subsequentTimeoutsCount > CommonZALVATIAStuff.CommonConstants.MAX_ALLOWED_SUBSEQUENT_TIMEOUT)
                             {
                                 this.Close(true);
                                 portCloseReason = E_portCloseReason.TimeoutCountsReached;
@@ -520,7 +520,7 @@ namespace Battery_Insider
         public E_operationStatus ReadByte(ref byte rxByte)
         {
             E_operationStatus ret = E_operationStatus.Success;
-            ushort maxTimeoutsCount = 20;
+            ushort maxTimeoutsCount = CommonZALVATIAStuff.CommonConstants.LINK_LOST_SUBSEQUENT_TIMEOUT;
 
             if (this.linkStatus == E_linkStatus.Up)
             {
@@ -543,7 +543,7 @@ namespace Battery_Insider
                         if (this.linkStatus != E_linkStatus.SearchingForPeer)
                         {
                             subsequentTimeoutsCount++;
-                            if (subsequentTimeoutsCount > 60)
+                            if (subsequentTimeoutsCount > CommonZALVATIAStuff.CommonConstants.MAX_ALLOWED_SUBSEQUENT_TIMEOUT)
                             {
                                 this.Close(true);
                                 portCloseReason = E_portCloseReason.TimeoutCountsReached;
@@ -588,12 +588,12 @@ namespace Battery_Insider
 
             foreach (var port in filteredPorts)
             {
-                portNames.Add(new Tuple<string, byte>(port, 4));
+                portNames.Add(new Tuple<string, byte>(port, CommonZALVATIAStuff.CommonConstants.PORT_REQUEST_NUM));
             }
 
             foreach (var port in bluetoothPorts)
             {
-                portNames.Add(new Tuple<string, byte>(port, 10));
+                portNames.Add(new Tuple<string, byte>(port, CommonZALVATIAStuff.CommonConstants.BT_PORT_REQUEST_NUM));
             }
             return portNames;
         }
@@ -688,7 +688,7 @@ namespace Battery_Insider
                     return false;
                 if (this.Open(portName))
                 {
-                    for (byte tmpCntr = 0; tmpCntr < 4; tmpCntr++)
+                    for (byte tmpCntr = 0; tmpCntr < CommonZALVATIAStuff.CommonConstants.PORT_REQUEST_NUM; tmpCntr++)
                     {
                         if (taskRunnig)
                         {
@@ -988,7 +988,6 @@ namespace Battery_Insider
                 string name = queryObj["Name"] as string;
                 string deviceID = queryObj["DeviceID"] as string;
                 string classGuid = queryObj["ClassGuid"] as string;
-                string classGuid1 = classGuid;
 
                 // Sort out all of the invalid device types in the collection.
                 //     Serial device classguid is {4D36E978-E325-11CE-BFC1-08002BE10318}.
@@ -996,7 +995,7 @@ namespace Battery_Insider
                 //     name should be something like '....COM4 " for serial port.
                 if ((classGuid != null)
                     && (deviceID != null)
-                    && (string.Equals(classGuid1,
+                    && (string.Equals(classGuid,
                                       @"{4d36e978-e325-11ce-bfc1-08002be10318}",
                                       StringComparison.InvariantCulture)))
                 {

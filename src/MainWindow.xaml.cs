@@ -434,11 +434,11 @@ namespace Battery_Insider
                         {
                             case "UPDATE_REQ":
                                 {
-                                    if (zalvatiaDriver.SendFirmwareRequest((byte)activeModuleId) == true)
+                                    if (zalvatiaDriver.SendFirmwareRequest(activeModuleId) == true)
                                     {
                                         Dispatcher.BeginInvoke((Action)(() =>
                                         {
-                                            SetInformation("Erasing Device Memory", 0, (int)dataToSend.Length);
+                                            SetInformation("Erasing Device Memory", 0, dataToSend.Length);
                                         }));
 
                                         stateCommunication = "GET_RESPONSE";
@@ -552,7 +552,7 @@ namespace Battery_Insider
 
                             case "SEND_HEADER":
                                 {
-                                    if (zalvatiaDriver.SendFirmwareHeader((byte)activeModuleId, dataToSend[0]) == true)
+                                    if (zalvatiaDriver.SendFirmwareHeader(activeModuleId, dataToSend[0]) == true)
                                     {
 
                                         stateCommunication = "GET_RESPONSE";
@@ -609,17 +609,17 @@ namespace Battery_Insider
 
                                     if (packetCounter < dataToSend.Length - 1)
                                     {
-                                        dataSent = zalvatiaDriver.SendFirmwareDataType1((byte)activeModuleId, dataToSend[packetCounter], (UInt16)(packetCounter));
+                                        dataSent = zalvatiaDriver.SendFirmwareDataType1(activeModuleId, dataToSend[packetCounter], packetCounter);
                                     }
                                     else
                                     {
                                         if (lastPackLength == MAX_CHUNK_SIZE)
                                         {
-                                            dataSent = zalvatiaDriver.SendFirmwareDataType1((byte)activeModuleId, dataToSend[packetCounter], (UInt16)(packetCounter));
+                                            dataSent = zalvatiaDriver.SendFirmwareDataType1(activeModuleId, dataToSend[packetCounter], packetCounter);
                                         }
                                         else
                                         {
-                                            dataSent = zalvatiaDriver.SendFirmwareDataType2((byte)activeModuleId, dataToSend[packetCounter], (UInt16)(lastPackLength));
+                                            dataSent = zalvatiaDriver.SendFirmwareDataType2(activeModuleId, dataToSend[packetCounter], lastPackLength);
 
                                         }
                                     }
@@ -629,7 +629,7 @@ namespace Battery_Insider
                                     {
                                         Dispatcher.BeginInvoke((Action)(() =>
                                         {
-                                            SetInformation("Sending Data", packetCounter, (int)dataToSend.Length);
+                                            SetInformation("Sending Data", packetCounter, dataToSend.Length);
                                         }));
 
                                         stateCommunication = "GET_RESPONSE";
@@ -700,7 +700,7 @@ namespace Battery_Insider
                                 }
                             case "SEND_FOOTER":
                                 {
-                                    if (zalvatiaDriver.SendFirmwareFooter((byte)activeModuleId) == true)
+                                    if (zalvatiaDriver.SendFirmwareFooter(activeModuleId) == true)
                                     {
                                         stateCommunication = "GET_RESPONSE";
                                         stateCommunicationNext = "SEND_RESTART";
@@ -730,7 +730,7 @@ namespace Battery_Insider
                             case "SEND_ERROR":
                                 {
 
-                                    if (zalvatiaDriver.SendFirmwareError((byte)activeModuleId) == true)
+                                    if (zalvatiaDriver.SendFirmwareError(activeModuleId) == true)
                                     {
                                         stateCommunication = "COMPLETE";
                                         send_status = true;
@@ -757,7 +757,7 @@ namespace Battery_Insider
 
                             case "SEND_RESTART":
                                 {
-                                    if (zalvatiaDriver.SendFirmwareReset((byte)activeModuleId) == true)
+                                    if (zalvatiaDriver.SendFirmwareReset(activeModuleId) == true)
                                     {
                                         stateCommunication = "COMPLETE";
                                         Thread.Sleep(10);
@@ -786,20 +786,20 @@ namespace Battery_Insider
                                     {
                                         Dispatcher.BeginInvoke((Action)(() =>
                                         {
-                                            SetInformation("Firmware update Failed!", (int)dataToSend.Length, (int)dataToSend.Length);
+                                            SetInformation("Firmware update Failed!", dataToSend.Length, dataToSend.Length);
                                         }));
                                     }
                                     else
                                     {
                                         Dispatcher.BeginInvoke((Action)(() =>
                                         {
-                                            SetInformation("Firmware update succesfully!", (int)dataToSend.Length, (int)dataToSend.Length);
+                                            SetInformation("Firmware update succesfully!", dataToSend.Length, dataToSend.Length);
                                         }));
                                     }
                                     Thread.Sleep(3000);
                                     Dispatcher.BeginInvoke((Action)(() =>
                                     {
-                                        SetInformation("Idle", 0, (int)dataToSend.Length);
+                                        SetInformation("Idle", 0, dataToSend.Length);
                                     }));
 
                                     Dispatcher.BeginInvoke((Action)(() =>
@@ -1027,7 +1027,7 @@ namespace Battery_Insider
             settingsFetchFromBmsStoped = true;
             if (sender is TextBox && !string.IsNullOrEmpty(((TextBox)sender).Text.Replace(" ", "")))
             {
-                activeTextBoxValue = (double)Double.Parse(((TextBox)sender).Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
+                activeTextBoxValue = Double.Parse(((TextBox)sender).Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
                                NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, NumberFormatInfo.InvariantInfo);
                 settingsChanged = true;
             }
@@ -1036,7 +1036,7 @@ namespace Battery_Insider
         private void KeyPress_Callback(object sender, System.EventArgs e)
         {
             KeyEventArgs check = e as KeyEventArgs;
-            if (check.Key == Key.Oem102 || ((int)check.Key >= 34 && (int)check.Key <= 43) || ((int)check.Key >= 74 && (int)check.Key <= 83) || check.Key == Key.Subtract || check.Key == Key.OemComma || check.Key == Key.OemMinus || check.Key == Key.OemPeriod || check.Key == Key.Decimal)
+            if (check.Key == Key.Oem102 || (check.Key >= Key.D0 && check.Key <= Key.D9) || (check.Key >= Key.NumPad0 && check.Key <= Key.NumPad9) || check.Key == Key.Subtract || check.Key == Key.OemComma || check.Key == Key.OemMinus || check.Key == Key.OemPeriod || check.Key == Key.Decimal)
             {
                 check.Handled = false;
             }
@@ -1078,7 +1078,7 @@ namespace Battery_Insider
 
                 if ((numberText != "-") && (!string.IsNullOrEmpty(numberText)))
                 {
-                    double newTextBoxValue = (double)Double.Parse(((TextBox)sender).Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
+                    double newTextBoxValue = Double.Parse(((TextBox)sender).Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
                                       NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, NumberFormatInfo.InvariantInfo);
                     TextBox txBox = (TextBox)sender;
                     double val_min = 0;
@@ -1152,7 +1152,7 @@ namespace Battery_Insider
             TextBox txBox = (TextBox)sender;
             if (sender is TextBox && !string.IsNullOrEmpty(txBox.Text.Replace(" ", "")))
             {
-                idActiveTextBoxValue = (ushort)ushort.Parse(txBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.NumberFormatInfo.InvariantInfo);
+                idActiveTextBoxValue = ushort.Parse(txBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.NumberFormatInfo.InvariantInfo);
             }
         }
 
@@ -1160,24 +1160,24 @@ namespace Battery_Insider
         {
             KeyEventArgs check = e as KeyEventArgs;
             TextBox txBox = (TextBox)sender;
-            if (check.Key == Key.Oem102 || ((int)check.Key >= 34 && (int)check.Key <= 43) || ((int)check.Key >= 74 && (int)check.Key <= 83))
+            if (check.Key == Key.Oem102 || (check.Key >= Key.D0 && check.Key <= Key.D9) || (check.Key >= Key.NumPad0 && check.Key <= Key.NumPad9))
             {
 
                 ushort tempNmbr = 0;
                 if (!string.IsNullOrEmpty(txBox.Text))
                 {
-                    tempNmbr = (ushort)ushort.Parse(txBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.NumberFormatInfo.InvariantInfo);
+                    tempNmbr = ushort.Parse(txBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.NumberFormatInfo.InvariantInfo);
                     tempNmbr *= 10;
 
                 }
 
-                if ((int)check.Key >= 34 && (int)check.Key <= 43)
+                if (check.Key >= Key.D0 && check.Key <= Key.D9)
                 {
-                    tempNmbr += (ushort)((int)check.Key - 34);
+                    tempNmbr += (ushort)(check.Key - Key.D0);
                 }
-                else if ((int)check.Key >= 74 && (int)check.Key <= 83)
+                else if (check.Key >= Key.NumPad0 && check.Key <= Key.NumPad9)
                 {
-                    tempNmbr += (ushort)((int)check.Key - 74);
+                    tempNmbr += (ushort)(check.Key - Key.NumPad0);
                 }
 
                 if(tempNmbr > MAX_MODULE_ID)
@@ -1216,7 +1216,7 @@ namespace Battery_Insider
             {
                 if (!string.IsNullOrEmpty(numberText))
                 {
-                    ushort newTextBoxValue = (ushort)ushort.Parse(((TextBox)sender).Text, System.Globalization.NumberStyles.Number, System.Globalization.NumberFormatInfo.InvariantInfo);
+                    ushort newTextBoxValue = ushort.Parse(((TextBox)sender).Text, System.Globalization.NumberStyles.Number, System.Globalization.NumberFormatInfo.InvariantInfo);
 
                     if (newTextBoxValue > MAX_MODULE_ID)
                     {
@@ -1250,7 +1250,7 @@ namespace Battery_Insider
             TextBox txBox = (TextBox)sender;
             if (sender is TextBox && !string.IsNullOrEmpty(txBox.Text.Replace(" ", "")))
             {
-                FwActiveTextBoxValue = (ushort)ushort.Parse(txBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.NumberFormatInfo.InvariantInfo);
+                FwActiveTextBoxValue = ushort.Parse(txBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.NumberFormatInfo.InvariantInfo);
             }
         }
 
@@ -1259,24 +1259,24 @@ namespace Battery_Insider
         {
             KeyEventArgs check = e as KeyEventArgs;
             TextBox txBox = (TextBox)sender;
-            if (check.Key == Key.Oem102 || ((int)check.Key >= 34 && (int)check.Key <= 43) || ((int)check.Key >= 74 && (int)check.Key <= 83))
+            if (check.Key == Key.Oem102 || (check.Key >= Key.D0 && check.Key <= Key.D9) || (check.Key >= Key.NumPad0 && check.Key <= Key.NumPad9))
             {
 
                 ushort tempNmbr = 0;
                 if (!string.IsNullOrEmpty(txBox.Text))
                 {
-                    tempNmbr = (ushort)ushort.Parse(txBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.NumberFormatInfo.InvariantInfo);
+                    tempNmbr = ushort.Parse(txBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.NumberFormatInfo.InvariantInfo);
                     tempNmbr *= 10;
 
                 }
 
-                if ((int)check.Key >= 34 && (int)check.Key <= 43)
+                if (check.Key >= Key.D0 && check.Key <= Key.D9)
                 {
-                    tempNmbr += (ushort)((int)check.Key - 34);
+                    tempNmbr += (ushort)(check.Key - Key.D0);
                 }
-                else if ((int)check.Key >= 74 && (int)check.Key <= 83)
+                else if (check.Key >= Key.NumPad0 && check.Key <= Key.NumPad9)
                 {
-                    tempNmbr += (ushort)((int)check.Key - 74);
+                    tempNmbr += (ushort)(check.Key - Key.NumPad0);
                 }
 
                 if (tempNmbr > MAX_MODULE_ID)
@@ -1315,7 +1315,7 @@ namespace Battery_Insider
             {
                 if (!string.IsNullOrEmpty(numberText))
                 {
-                    ushort newTextBoxValue = (ushort)ushort.Parse(((TextBox)sender).Text, System.Globalization.NumberStyles.Number, System.Globalization.NumberFormatInfo.InvariantInfo);
+                    ushort newTextBoxValue = ushort.Parse(((TextBox)sender).Text, System.Globalization.NumberStyles.Number, System.Globalization.NumberFormatInfo.InvariantInfo);
 
                     if (newTextBoxValue > MAX_MODULE_ID)
                     {
@@ -2027,7 +2027,7 @@ namespace Battery_Insider
                                 ((TextBox)UIelement).Text = tokenFix;
 
                                 //simulate lost focus
-                                SettingstextBoxLeave((object)UIelement, null);
+                                SettingstextBoxLeave(UIelement, null);
                             }
                         }
                         else if (UIelement is ComboBox)
@@ -2035,7 +2035,7 @@ namespace Battery_Insider
                             ObservableDisableableDictionary itemSource = (ObservableDisableableDictionary)((ComboBox)UIelement).ItemsSource;
                             string itemKey = tokens[1].Trim();
 
-                            PeripheralsComboBoxClick((object)UIelement, null);
+                            PeripheralsComboBoxClick(UIelement, null);
 
                             if (!this.oldPeripheralsComboBoxValue.Equals(itemKey, StringComparison.Ordinal))
                             {
@@ -2363,7 +2363,7 @@ namespace Battery_Insider
                 lblMinVoltage.Content = fTemp.ToString("0.000") + " V";
                 fTemp = (liveData.maxCellVoltage / 1000.0f);
                 lblMaxVoltage.Content = fTemp.ToString("0.000") + " V";
-                fTemp = (float)(liveData.moduleVoltage / 1000.0f);
+                fTemp = (liveData.moduleVoltage / 1000.0f);
                 lblPackVoltage.Content = fTemp.ToString("0.00") + " V";
                 lblProtectionStatus.Content = "" + ((liveData.exceptionsState & 0x01)       ).ToString("0")
                              + "" + ((liveData.exceptionsState & 0x02)  >> 1).ToString("0")
@@ -2460,7 +2460,7 @@ namespace Battery_Insider
                 {
                     fTemp = (liveData.cellVoltages[i + firstCellOffset] / 1000.0f);
                     fTemp = (float)(RoundToThousadth(fTemp));
-                    cellBuffer[i] = (float)fTemp;
+                    cellBuffer[i] = fTemp;
                 }
 
 
@@ -2555,14 +2555,11 @@ namespace Battery_Insider
             }
 
             chartVoltages.SetMinMax(1, 4.8F);
-            chartVoltages.UpdateCellView(ref cellBuffer, 16, 0, 0);
+            chartVoltages.UpdateCellView(ref cellBuffer, MAX_CELL_NUM, 0, 0);
         }
 
         public bool BMS_UpdateCombobox(ref ComboBox box, UInt16 value, ref bool warnedFlag)
         {
-            RegisterQuattro item;
-            item = settingsFields[box.Name];
-            
             if (settingsFields[box.Name].comboBoxItems.ContainsValue(value))
             {
                     TestAndUpdateSettingsComboBox(value, ref box, ref warnedFlag);
@@ -2671,7 +2668,7 @@ namespace Battery_Insider
                 if (settingsFields[box.Name].registerComboBoxState == ComboBoxState_e.ValueNotSet ||
                 settingsFields[box.Name].registerComboBoxState == ComboBoxState_e.ValueSetByBMS)
                 {
-                    KeyValuePair<String, ZalvatiaComboBoxItem> newItem = (KeyValuePair<String, ZalvatiaComboBoxItem>)settingsFields[box.Name].comboBoxItems.GetItem(value);
+                    KeyValuePair<String, ZalvatiaComboBoxItem> newItem = settingsFields[box.Name].comboBoxItems.GetItem(value);
 
                     if (!this.firstSettingsRead || (!newItem.Key.Equals(oldComboBoxValue)))
                     {
@@ -3033,7 +3030,7 @@ namespace Battery_Insider
                             regQ = settingsFields[key].registerQuantity;
                             if (regQ == 1)
                             {
-                                double settingValueNew = (double)Double.Parse(((TextBox)UIelement).Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
+                                double settingValueNew = Double.Parse(((TextBox)UIelement).Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
                                 NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, NumberFormatInfo.InvariantInfo);
                                 settingValueNew = settingValueNew * settingsFields[key].registerFactor;
                                 txBuffer[i++] = (UInt16)regAddr;
@@ -3041,8 +3038,8 @@ namespace Battery_Insider
                             }
                             else if (regQ == 2)
                             {
-                                int settingValueNew = Convert.ToInt32(((double)Double.Parse(((TextBox)UIelement).Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
-                                              NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, NumberFormatInfo.InvariantInfo)));
+                                int settingValueNew = Convert.ToInt32(Double.Parse(((TextBox)UIelement).Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
+                                              NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, NumberFormatInfo.InvariantInfo));
 
                                 settingValueNew = settingValueNew * Convert.ToInt32(settingsFields[key].registerFactor);
                                 txBuffer[i++] = (UInt16)regAddr;
@@ -3913,11 +3910,11 @@ namespace Battery_Insider
                                         {
                                             if (restartBmsFlag)
                                             {
-                                                ener.ResetBMSField(activeModuleId, 0);
+                                                ener.ResetBMSField(activeModuleId, (byte)ResetType.RESTART_BMS);
                                             }
                                             else if (restartBmsBroadcastFlag)
                                             {
-                                                ener.ResetBMSFieldBroadcast(0, 0);
+                                                ener.ResetBMSFieldBroadcast(0, (byte)ResetType.RESTART_BMS);
                                             }
 
                                             Thread.Sleep(20);
@@ -4084,7 +4081,7 @@ namespace Battery_Insider
                                                         if (bmsInterface.IsOperating && updateInProgress == false && restartInProgress == false)
                                                             this.Dispatcher.BeginInvoke((Action)(() =>
                                                             {
-                                                                FillLiveDataWindow(liveDataWindow, 4, MAX_CELL_NUM);
+                                                                FillLiveDataWindow(liveDataWindow, MIN_CELL_NUM, MAX_CELL_NUM);
                                                             }));
                                                         else
                                                             this.Dispatcher.BeginInvoke((Action)(() =>
@@ -4168,7 +4165,7 @@ namespace Battery_Insider
         {
             short[] localBuffer = new short[regQuantity];
 
-            if (EN.GetSettingsValues(activeModuleId, regQuantity, 0, ref localBuffer))
+            if (EN.GetSettingsValues(activeModuleId, regQuantity, (byte)SettingsType.MIN_VALUES, ref localBuffer))
             {
                 Array.Copy(localBuffer, minValues, minValues.Length);
             }
@@ -4177,7 +4174,7 @@ namespace Battery_Insider
                 return false;
             }
 
-            if (EN.GetSettingsValues(activeModuleId, regQuantity, 1, ref localBuffer))
+            if (EN.GetSettingsValues(activeModuleId, regQuantity, (byte)SettingsType.MAX_VALUES, ref localBuffer))
             {
                 Array.Copy(localBuffer, maxValues, maxValues.Length);
             }
@@ -4495,7 +4492,7 @@ namespace Battery_Insider
 
                     this.Dispatcher.BeginInvoke((Action)(() =>
                     {
-                        FillLiveDataWindow(liveDataWindow, 4, MAX_CELL_NUM);
+                        FillLiveDataWindow(liveDataWindow, MIN_CELL_NUM, MAX_CELL_NUM);
                     }));
 
                 }
